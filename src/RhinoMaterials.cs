@@ -19,10 +19,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Drawing;
 using System.Linq;
-using Rhino.DocObjects.Custom;
 using Newtonsoft.Json;
 using System.Text.RegularExpressions;
-using USDWrapper;
 
 namespace SpacePortRhino7
 {

@@ -2,14 +2,11 @@ using Newtonsoft.Json;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Render;
-using Rhino.Render.ChangeQueue;
 using Rhino.UI;
 using Serilog;
 using SpacePortRhino7.Utilities;
 using Valvavex;
 using Valvavex.Usd;
-using Valvavex.Usd.UsdData;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -18,8 +15,6 @@ using System.IO.Compression;
 using System.Threading;
 using System.Threading.Tasks;
 using Rhino.Display;
-using pxr;
-using Rhino.Utilities;
 
 namespace SpacePortRhino7
 {

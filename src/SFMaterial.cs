@@ -1,6 +1,5 @@
 using System;
 using Rhino.Display;
-using Valvavex.Usd.UsdData;
 
 namespace SpacePortRhino7
 {

@@ -2,7 +2,6 @@ using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
 using Rhino.Geometry;
-using Rhino.Input;
 using Rhino.UI;
 using System.Runtime.CompilerServices;
 using System.IO.Compression;

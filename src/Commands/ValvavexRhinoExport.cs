@@ -431,10 +431,10 @@ namespace SpacePortRhino7.Commands
             exportLogger.Initialize(Path.Combine(exportSettings.SfDirectory, "export_log.txt"));
 
             //check if any objects are too high poly and disallow the export if so
-            if (SpacePortRhino7.Utilities.CheckMeshes.hasBigMeshes(doc))
+            if (global::SpacePortRhino7.Utilities.CheckMeshes.hasBigMeshes(doc))
             {
                 MainWindow.UpdateStatusLabel("Some objects have too many vertices. They have been selected in the viewport. Please simplify them before exporting.", UIColors.Red);
-                foreach (RhinoObject obj in SpacePortRhino7.Utilities.CheckMeshes.GetHighPolyObjects())
+                foreach (RhinoObject obj in global::SpacePortRhino7.Utilities.CheckMeshes.GetHighPolyObjects())
                 {
                     obj.Select(true);
                     exportLogger.Information(String.Format("Object: {0} has too many vertices, please simplify", obj.Id));
@@ -978,7 +978,7 @@ namespace SpacePortRhino7.Commands
 
         private bool CheckTextureSize(List<string> Textures)
         {
-            var (hasOversizedImages, oversizedImages) = SpacePortRhino7.Utilities.Image.AnyImagesTooLarge(Textures);
+            var (hasOversizedImages, oversizedImages) = global::SpacePortRhino7.Utilities.Image.AnyImagesTooLarge(Textures);
             if (hasOversizedImages)
             {
                 exportLogger.Error("Some textures are too large, the current limit for textures is 16384x16384.");

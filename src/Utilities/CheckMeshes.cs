@@ -7,7 +7,6 @@ using Rhino;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using Rhino.UI;
-using pxr;
 using static Rhino.DocObjects.RhinoObject;
 using Eto.Forms;
 
