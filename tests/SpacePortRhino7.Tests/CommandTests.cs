@@ -55,7 +55,7 @@ namespace SpacePortRhino7.Tests
 
             rhino.Raise(window.lblLogin, "OnMouseUp", RhinoFixture.PrimaryClick);
             rhino.UI(() => Assert.False(window.layoutLogin.Visible));
-            Assert.Equal(height - 160, rhino.UI(() => window.Height));
+            rhino.WaitFor(() => window.Height == height - 160, "the window to shrink", 10);
             rhino.Raise(window.lblLogin, "OnMouseUp", RhinoFixture.PrimaryClick);
             rhino.UI(() => Assert.True(window.layoutLogin.Visible));
 

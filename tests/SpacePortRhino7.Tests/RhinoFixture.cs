@@ -90,24 +90,38 @@ namespace SpacePortRhino7.Tests
         public void LoginAndSelectScene(MainUI window, string sceneName)
         {
             Login(window, "demo@example.com", "demo-password");
+            SelectScene(window, sceneName);
+        }
+
+        /// <summary>Picks the scene when it is listed, else types it as a new one and creates it.</summary>
+        public void SelectScene(MainUI window, string sceneName)
+        {
             UI(() =>
             {
                 var scenes = ((System.Collections.IEnumerable)window.cboExistingScenes.DataStore).Cast<object>().Select(s => s.ToString()).ToList();
                 if (scenes.Contains(sceneName))
                 {
                     window.cboExistingScenes.SelectedIndex = scenes.IndexOf(sceneName);
-                    window.btnSelectScene.PerformClick();
                 }
-                else
+            });
+            if (!UI(() => window.btnSelectScene.Visible && window.cboExistingScenes.SelectedValue?.ToString() == sceneName))
+            {
+                //the first key typed after a pick clears the pick, and with it the typed text
+                for (int typed = 0; typed < 2 && UI(() => window.txtNewSceneName.Text != sceneName || !window.btnCreateScene.Visible); typed++)
                 {
-                    window.txtNewSceneName.Text = sceneName;
-                    window.btnCreateScene.PerformClick();
+                    UI(() => window.txtNewSceneName.Text = sceneName);
+                    Raise(window.txtNewSceneName, "OnKeyUp", new KeyEventArgs(Keys.A, KeyEventType.KeyUp));
                 }
+            }
+            UI(() =>
+            {
+                if (window.btnSelectScene.Visible) window.btnSelectScene.PerformClick();
+                else window.btnCreateScene.PerformClick();
             });
             WaitFor(() => window.layoutModel.Visible, "the model panel to open");
         }
 
-        public void WaitFor(Func<bool> condition, string what, int seconds = 120)
+        public void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
             var end = DateTime.Now.AddSeconds(seconds);
             while (!UI(condition))
