@@ -346,6 +346,7 @@ namespace SpacePortRhino7
     		table1.Add(chkApplyGlobalUVW,0 , 0);
     		table1.Add(chkUseInstances,1, 0);
     		table1.Add(chkOfflineMode,0, 1);
+    		table1.Add(chkSaveRhinoFile, 1, 1);
     		
     		//Layout within a Layout
             var layout_chunk = new DynamicLayout() { DefaultSpacing = new Size(2, 2), Padding = new Padding(2)};
