@@ -3,7 +3,7 @@
 # stand-in scenes service running and the windows shown on a virtual display (Xvfb).
 set -e
 cd "$(dirname "$0")"
-packages="mono-complete libgdiplus libgtk-3-0 xvfb openssl curl ca-certificates"
+packages="mono-complete libgdiplus libgtk-3-0 xvfb xdg-utils openssl curl ca-certificates"
 if ! dpkg -s $packages > /dev/null 2>&1; then
   apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq $packages > /dev/null
 fi
