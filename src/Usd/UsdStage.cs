@@ -29,7 +29,7 @@ namespace Valvavex.Usd
                 this.modelName = modelName;
                 metersPerUnit = metresPerUnit;
                 root = new UsdPrim(null, null);
-                ModelPrim.ToString();
+                root.Child("World", "Xform").Child(modelName, "Xform");
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path)));
                 SaveStage();
                 return true;
