@@ -92,7 +92,7 @@ namespace SpacePortRhino7
         public async Task<JArray> GetScenes(JObject authResponse)
         {
             chosenToken = authResponse.SelectToken("plugin_auth_token").ToString();
-            using (var response = await SendAsync(HttpMethod.Get, ApiEndpoints.Scenes, null))
+            using (var response = await SendAsync(HttpMethod.Get, ApiEndpoints.Scenes, null, chosenToken, userEmail))
             {
                 response.EnsureSuccessStatusCode();
                 return JArray.Parse(await response.Content.ReadAsStringAsync());
@@ -103,7 +103,7 @@ namespace SpacePortRhino7
         {
             var scene = new JObject { ["name"] = name, ["latitude"] = latitude, ["longitude"] = longitude };
             var content = new StringContent(scene.ToString(), Encoding.UTF8, "application/json");
-            using (var response = await SendAsync(HttpMethod.Post, ApiEndpoints.Scenes, content))
+            using (var response = await SendAsync(HttpMethod.Post, ApiEndpoints.Scenes, content, chosenToken, userEmail))
             {
                 response.EnsureSuccessStatusCode();
                 return JObject.Parse(await response.Content.ReadAsStringAsync());
@@ -117,7 +117,7 @@ namespace SpacePortRhino7
             fileContent.Headers.ContentType = new MediaTypeHeaderValue(mimeType);
             fileContent.Headers.ContentLength = fileSize;
             var form = new MultipartFormDataContent { { fileContent, "file", fileName } };
-            using (var response = await SendAsync(HttpMethod.Post, ApiEndpoints.Scenes + "/" + sceneId + ApiEndpoints.SceneFiles, form))
+            using (var response = await SendAsync(HttpMethod.Post, ApiEndpoints.Scenes + "/" + sceneId + ApiEndpoints.SceneFiles, form, chosenToken, userEmail))
             {
                 if (!response.IsSuccessStatusCode)
                 {
@@ -130,11 +130,9 @@ namespace SpacePortRhino7
         //true when the service accepted the scene for processing
         public async Task<bool> PublishSceneAsync(int sceneId, string token, string email)
         {
-            var request = new HttpRequestMessage(HttpMethod.Post, SceneServiceUri(ApiEndpoints.Scenes + "/" + sceneId + ApiEndpoints.PublishScene));
-            request.Headers.Authorization = AuthorizationHeader(token, email);
             try
             {
-                using (var response = await client.SendAsync(request))
+                using (var response = await SendAsync(HttpMethod.Post, ApiEndpoints.Scenes + "/" + sceneId + ApiEndpoints.PublishScene, null, token, email))
                 {
                     return response.IsSuccessStatusCode;
                 }
@@ -167,16 +165,12 @@ namespace SpacePortRhino7
             authSave.Save(Path.Combine(LocalPath, "SFAuthSave.xml"));
         }
 
-        private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent content)
+        //a call to the signed-in user's subdomain, carrying the header that the Logout code sends
+        private Task<HttpResponseMessage> SendAsync(HttpMethod method, string path, HttpContent content, string token, string email)
         {
-            var request = new HttpRequestMessage(method, SceneServiceUri(path)) { Content = content };
-            request.Headers.Authorization = AuthorizationHeader(chosenToken, userEmail);
+            var request = new HttpRequestMessage(method, "https://" + ChosenSubdomain + "." + ApiEndpoints.SfUrl + path) { Content = content };
+            request.Headers.Authorization = new AuthenticationHeaderValue("Token", "token=" + token + ", email=" + email);
             return client.SendAsync(request);
         }
-
-        private string SceneServiceUri(string path) => "https://" + ChosenSubdomain + "." + ApiEndpoints.SfUrl + path;
-
-        private static AuthenticationHeaderValue AuthorizationHeader(string token, string email) =>
-            new AuthenticationHeaderValue("Token", "token=" + token + ", email=" + email);
     }
 }

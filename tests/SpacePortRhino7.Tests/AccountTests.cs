@@ -14,9 +14,6 @@ namespace SpacePortRhino7.Tests
         private readonly RhinoFixture rhino;
         public AccountTests(RhinoFixture rhino) { this.rhino = rhino; }
 
-        private static string[] SceneNames(MainUI window) =>
-            ((System.Collections.IEnumerable)window.cboExistingScenes.DataStore).Cast<object>().Select(s => s.ToString()).ToArray();
-
         private static string NewSceneName() => "Site_" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
         [Fact]
@@ -33,8 +30,8 @@ namespace SpacePortRhino7.Tests
 
             rhino.Login(window, "demo@example.com", "demo-password");
             Assert.Equal("Logged in Successfully as demo@example.com.", rhino.UI(() => window.lblEmailError.Text));
-            Assert.Contains("Harbour_Front", rhino.UI(() => SceneNames(window)));
-            Assert.Contains("Old_Town", rhino.UI(() => SceneNames(window)));
+            Assert.Contains("Harbour_Front", rhino.UI(() => RhinoFixture.SceneNames(window)));
+            Assert.Contains("Old_Town", rhino.UI(() => RhinoFixture.SceneNames(window)));
         }
 
         [Fact]

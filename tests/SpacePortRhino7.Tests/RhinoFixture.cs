@@ -98,10 +98,10 @@ namespace SpacePortRhino7.Tests
         {
             UI(() =>
             {
-                var scenes = ((System.Collections.IEnumerable)window.cboExistingScenes.DataStore).Cast<object>().Select(s => s.ToString()).ToList();
-                if (scenes.Contains(sceneName))
+                int index = Array.IndexOf(SceneNames(window), sceneName);
+                if (index >= 0)
                 {
-                    window.cboExistingScenes.SelectedIndex = scenes.IndexOf(sceneName);
+                    window.cboExistingScenes.SelectedIndex = index;
                 }
             });
             if (!UI(() => window.btnSelectScene.Visible && window.cboExistingScenes.SelectedValue?.ToString() == sceneName))
@@ -120,6 +120,10 @@ namespace SpacePortRhino7.Tests
             });
             WaitFor(() => window.layoutModel.Visible, "the model panel to open");
         }
+
+        /// <summary>The scene names the window lists; call it on the UI thread.</summary>
+        public static string[] SceneNames(MainUI window) =>
+            ((System.Collections.IEnumerable)window.cboExistingScenes.DataStore).Cast<object>().Select(s => s.ToString()).ToArray();
 
         public void WaitFor(Func<bool> condition, string what, int seconds = 60)
         {
