@@ -39,7 +39,7 @@ namespace SpacePortRhino7.Commands
 
         private void ProcessInstanceInfo(InstanceObject instanceObject, Transform parentTransform, int depth)
         {
-            Transform currentTransform = instanceObject.InstanceXform * parentTransform;
+            Transform currentTransform = parentTransform * instanceObject.InstanceXform;
 
             // Print instance name and transformation matrix only if depth > 1
             if (depth > 1)

@@ -28,14 +28,15 @@ namespace SpacePortRhino7.Tests
         }
 
         [Fact]
-        public void TraverseBlockHierarchyPrintsOnlyInstancesDeeperThanOneLevel()
+        public void TraverseBlockHierarchyPrintsTheWorldTransformOfInstancesDeeperThanOneLevel()
         {
             int mark = rhino.Output.Length;
 
-            rhino.Run(rhino.NewModel(), "SF_TraverseBlockHierarchy");
+            // Tree 1 turned 90 degrees about Z and moved 10 along X: Leaf A (x 0.5, z 1 in Branch A, at z 2 in the tree) lands at (10, 0.5, 3).
+            rhino.Run(rhino.NewModel(m => m["instances"][0]["xform"] = new JArray(0, -1, 0, 10, 1, 0, 0, 0, 0, 0, 1, 0, 0, 0, 0, 1)), "SF_TraverseBlockHierarchy");
 
             var printed = rhino.Output.Substring(mark).Split('\n').Where(l => l.StartsWith("Depth:")).ToList();
-            Assert.Equal(new[] { "Depth: 2, Instance Name: Leaf A, Transformation Matrix: [1, 0, 0, 10.5; 0, 1, 0, 0; 0, 0, 1, 3; 0, 0, 0, 1]" },
+            Assert.Equal(new[] { "Depth: 2, Instance Name: Leaf A, Transformation Matrix: [0, -1, 0, 10; 1, 0, 0, 0.5; 0, 0, 1, 3; 0, 0, 0, 1]" },
                 printed.Select(l => l.TrimEnd('\r')));
         }
 
