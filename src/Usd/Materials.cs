@@ -20,6 +20,15 @@ namespace Valvavex.Usd
             var shader = new XElement("standard_surface", new XAttribute("name", name + "_shader"), new XAttribute("type", "surfaceshader"),
                 Input("base", "float", value: "1"));
 
+            //adds a tiledimage node reading the texture, repeated by the first two numbers of the scale
+            string TiledImage(string imageName, string type, string texture, float[] scale)
+            {
+                document.Add(new XElement("tiledimage", new XAttribute("name", imageName), new XAttribute("type", type),
+                    Input("file", "filename", value: texture),
+                    Input("uvtiling", "vector2", value: Join(scale.Take(2)))));
+                return imageName;
+            }
+
             void AddInput(string input, string type, string texture, float[] scale, string value)
             {
                 if (string.IsNullOrEmpty(texture))
@@ -27,11 +36,7 @@ namespace Valvavex.Usd
                     shader.Add(Input(input, type, value: value));
                     return;
                 }
-                string imageName = name + "_" + input + "_image";
-                document.Add(new XElement("tiledimage", new XAttribute("name", imageName), new XAttribute("type", type),
-                    Input("file", "filename", value: texture),
-                    Input("uvtiling", "vector2", value: Join(scale.Take(2)))));
-                shader.Add(Input(input, type, node: imageName));
+                shader.Add(Input(input, type, node: TiledImage(name + "_" + input + "_image", type, texture, scale)));
             }
 
             float alpha = baseColor.Length > 3 ? baseColor[3] : 1f;
@@ -41,12 +46,8 @@ namespace Valvavex.Usd
             AddInput("opacity", "color3", opacityTexture, opacityScale, Join(new[] { alpha, alpha, alpha }));
             if (!string.IsNullOrEmpty(bumpTexture))
             {
-                string imageName = name + "_normal_image";
-                document.Add(new XElement("tiledimage", new XAttribute("name", imageName), new XAttribute("type", "vector3"),
-                    Input("file", "filename", value: bumpTexture),
-                    Input("uvtiling", "vector2", value: Join(normalScale.Take(2)))));
                 document.Add(new XElement("normalmap", new XAttribute("name", name + "_normalmap"), new XAttribute("type", "vector3"),
-                    Input("in", "vector3", node: imageName)));
+                    Input("in", "vector3", node: TiledImage(name + "_normal_image", "vector3", bumpTexture, normalScale))));
                 shader.Add(Input("normal", "vector3", node: name + "_normalmap"));
             }
 
