@@ -25,10 +25,13 @@ var gate = new object();
 
 string Subdomain(HttpContext http) => http.Request.Host.Host.Split('.')[0];
 
+// the token (group 1) and e-mail (group 2) that the Authorization header carries
+Match Header(HttpContext http) => Regex.Match(http.Request.Headers.Authorization.ToString(), @"^Token token=([^,\s]+),\s*email=(\S+)$");
+
 // the signed-in account that the Authorization header names on its own subdomain, or null
 Account SignedIn(HttpContext http)
 {
-    var header = Regex.Match(http.Request.Headers.Authorization.ToString(), @"^Token token=([^,\s]+),\s*email=(\S+)$");
+    var header = Header(http);
     lock (gate)
     {
         return header.Success && sessions.TryGetValue(header.Groups[1].Value, out var account)
@@ -53,7 +56,7 @@ app.MapPost("/api/v1/plugin_auth", (HttpContext http, string email, string passw
 app.MapDelete("/api/v1/plugin_auth", (HttpContext http) =>
 {
     if (SignedIn(http) == null) return Results.Unauthorized();
-    lock (gate) sessions.Remove(Regex.Match(http.Request.Headers.Authorization.ToString(), @"token=([^,\s]+)").Groups[1].Value);
+    lock (gate) sessions.Remove(Header(http).Groups[1].Value);
     return Results.Json(new { message = "Signed out" });
 });
 
