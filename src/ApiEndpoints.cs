@@ -9,7 +9,7 @@ namespace SpacePortRhino7
         public static string SfUrl { get; } = Environment.GetEnvironmentVariable("SF_URL") ?? "scenes.example";
 
         public const string Tenants = "/api/v1/tenants?email=";  //followed by the email
-        public const string Auth = "/api/v1/plugin_auth?";        //followed by email=...&password=...
+        public const string Auth = "/api/v1/plugin_auth";         //email=...&password=... go in the form body
         public const string Logout = "/api/v1/plugin_auth";
         public const string Scenes = "/api/v1/scenes";
         public const string SceneFiles = "/files";                //after Scenes + "/" + scene id

@@ -1,7 +1,7 @@
 /*
  * Gathers material data for an export. ProcessRhinoMaterials first calls CreateMaterialsForLayers
  * so that every non-deleted layer has a material of the same name in the given document. It then
- * reads the active document's material table, keyed by name. For each material it builds an
+ * reads that document's material table, keyed by name. For each material it builds an
  * SFMaterial holding PBR values (or defaults), UVW texture scales and texture file paths, plus a
  * parallel dictionary of the same values as strings. It then resolves each texture file, trying
  * the stored path, then the model file's folder, then that folder's subfolders. Found paths and
@@ -91,8 +91,8 @@ namespace SpacePortRhino7
             // Populate materials for all layers
             CreateMaterialsForLayers(doc);
 
-            // Collecting materials from the active document's material table
-            foreach (Material material in RhinoDoc.ActiveDoc.Materials)
+            // Collecting materials from the given document's material table
+            foreach (Material material in doc.Materials)
 
             {
                 // The material table can enumerate null slots, which are skipped here.

@@ -323,7 +323,7 @@ namespace SpacePortRhino7
                         var instanceDef = doc.InstanceDefinitions[instanceReference.InstanceDefinition.Index];
                         if (!processedInstanceDefinitions.ContainsKey(instanceDef.Index))
                         {
-                            string usdId = ExportInstanceDefinition(instanceDef, usdStage, doc, exportLogger);
+                            string usdId = ExportInstanceDefinition(instanceDef, usdStage, doc, processedInstanceDefinitions, exportLogger);
                             processedInstanceDefinitions.Add(instanceDef.Index, usdId);
                             CreateUsdInstance(usdStage, usdId, instanceReference);
                         }
@@ -348,6 +348,7 @@ namespace SpacePortRhino7
         private string ExportInstanceDefinition(InstanceDefinition instanceDefinition,
                                          UsdStage usdStage,
                                          RhinoDoc doc,
+                                         Dictionary<int, string> processedInstanceDefinitions,
                                          AppLogger exportLogger)
         {
             // Sanitize instance definition's name and determine layer path
@@ -360,7 +361,12 @@ namespace SpacePortRhino7
                 {
                     var nestedInstance = obj as InstanceObject;
                     var nestedDef = doc.InstanceDefinitions[nestedInstance.InstanceDefinition.Index];
-                    ExportInstanceDefinition(nestedDef, usdStage, doc, exportLogger);
+                    //each definition is exported once, and placed inside its parent by an instance
+                    if (!processedInstanceDefinitions.ContainsKey(nestedDef.Index))
+                    {
+                        processedInstanceDefinitions.Add(nestedDef.Index, ExportInstanceDefinition(nestedDef, usdStage, doc, processedInstanceDefinitions, exportLogger));
+                    }
+                    CreateUsdInstance(usdStage, processedInstanceDefinitions[nestedDef.Index], nestedInstance, instanceDefinitionName);
                 }
                 else
                 {
@@ -398,7 +404,7 @@ namespace SpacePortRhino7
                                  .ToList();
 
             var indices = new List<int>(combinedMesh.Faces.ToIntArray(false));
-            string materialName = GetMaterialName(obj, doc);
+            string materialName = IOHandling.sanitizeString(GetMaterialName(obj, doc));
 
             var guid = Guid.NewGuid();
 
@@ -406,7 +412,7 @@ namespace SpacePortRhino7
             ExportMeshToUSD(doc, rootPath, usdStage, combinedMesh, materialName, guid, vertices, normals, uvCoordinates, indices, true, exportLogger);
         }
 
-        private void CreateUsdInstance(UsdStage usdStage, string usdId, InstanceObject instanceObject)
+        private void CreateUsdInstance(UsdStage usdStage, string usdId, InstanceObject instanceObject, string layerPath = null)
         {
             Transform instanceMatrix = instanceObject.InstanceXform;
 
@@ -418,7 +424,7 @@ namespace SpacePortRhino7
 
             if (!string.IsNullOrEmpty(resultInstanceMatrix))
             {
-                usdStage.CreateInstance(usdId, resultInstanceMatrix);
+                usdStage.CreateInstance(usdId, resultInstanceMatrix, layerPath);
             }
         }
 

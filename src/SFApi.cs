@@ -76,10 +76,10 @@ namespace SpacePortRhino7
             }
         }
 
-        //the JSON object the service answers, null when it refuses
-        public async Task<JObject> PostAsync(string uri)
+        //the JSON object the service answers to the posted content, null when it refuses
+        public async Task<JObject> PostAsync(string uri, HttpContent content)
         {
-            using (var response = await client.PostAsync(uri, null))
+            using (var response = await client.PostAsync(uri, content))
             {
                 if (!response.IsSuccessStatusCode)
                 {

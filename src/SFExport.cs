@@ -12,6 +12,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using Rhino.Display;
@@ -196,6 +197,7 @@ namespace SpacePortRhino7
             catch (Exception e)
             {
                 Console.WriteLine("Error creating zip: " + e.Message);
+                throw; //an archive that is missing files is not uploaded
             }
         }
 
@@ -236,14 +238,15 @@ namespace SpacePortRhino7
             catch (Exception e)
             {
                 Console.WriteLine("Error creating zip: " + e.Message);
+                throw; //an archive that is missing files is not uploaded
             }
         }
 
         public static string GetRelativePath(string filesBasePath, string filePath)
         {
             Uri pathUri = new Uri(filePath);
-            Uri folderUri = new Uri(filesBasePath);
-            return folderUri.MakeRelativeUri(pathUri).ToString();
+            Uri folderUri = new Uri(filesBasePath.TrimEnd('/', '\\') + Path.DirectorySeparatorChar); //a folder's uri ends in a separator
+            return Uri.UnescapeDataString(folderUri.MakeRelativeUri(pathUri).ToString());
         }
 
         public static void saveMaterialsJson(ExportSettings exportSettings, ProjectDetails projectDetails)
@@ -289,6 +292,7 @@ namespace SpacePortRhino7
                     else
                     {
                         RhinoApp.WriteLine("The Model has failed to upload. Please check connection.");
+                        throw new HttpRequestException("The Model has failed to upload. Please check connection.");
                     }
                 }
             }

@@ -17,6 +17,7 @@ using Rhino.FileIO;
 using Rhino.UI;
 using System.Net.Http;
 using System.Net;
+using System.Text;
 using Valvavex;
 using SpacePortRhino7.Commands;
 using SpacePortRhino7;
@@ -303,11 +304,11 @@ namespace SpacePortRhino7.Commands
 
                 var SFTokenUri = "https://" + API.ChosenSubdomain
                     + "." + ApiEndpoints.SfUrl
-                    + ApiEndpoints.Auth
-                    + "email=" + encodedEmail + "&"
-                    + "password=" + encodedPassword;
+                    + ApiEndpoints.Auth;
+                var credentials = new StringContent("email=" + encodedEmail + "&"
+                    + "password=" + encodedPassword, Encoding.UTF8, "application/x-www-form-urlencoded");
 
-                JObject authResponse = await API.PostAsync(SFTokenUri);
+                JObject authResponse = await API.PostAsync(SFTokenUri, credentials);
                 apiLogger.Debug("Response: " + (authResponse == null ? "none" : "received"));
 
                 if (authResponse != null)
@@ -445,6 +446,7 @@ namespace SpacePortRhino7.Commands
 
             projectDetails.ChunkSize = MainWindow.sldrChunkAmount.Value;
             var useInstancing = MainWindow.chkUseInstances.Checked.GetValueOrDefault();
+            string exportError = null;
 
             try
             {
@@ -466,6 +468,7 @@ namespace SpacePortRhino7.Commands
             }
             catch (Exception ex)
             {
+                exportError = ex.Message;
                 MainWindow.DisplayError("Error during export: " + ex.Message);
             }
             finally
@@ -485,6 +488,10 @@ namespace SpacePortRhino7.Commands
                 exportLogger.Information(String.Format("Export finished with {0} missing textures.", missingTexturesCount));
 
                 MainWindow.UpdateUIAfterExport(missingTexturesCount);
+                if (exportError != null)
+                {
+                    MainWindow.UpdateStatusLabel("Error during export: " + exportError, UIColors.Red); //not "Upload Finished."
+                }
             }
             doc.Views.Redraw();
         }
@@ -650,6 +657,8 @@ namespace SpacePortRhino7.Commands
                 exportLogger.Error("An error occurred during USD export: " + e.Message);
 
                 MainWindow.DisplayError("Error during USD export: " + e.Message);
+                SetViewportDisplayMode(doc, currentDisplayMode);
+                throw; //nothing is archived or uploaded without the USD file
             }
 
             //after the USD file is saved, archive all the materialX files to a zip folder and store it in the SF directory
@@ -780,12 +789,13 @@ namespace SpacePortRhino7.Commands
         public void FillCombobox(JArray JSONArray, string DisplayNameKey)
         {
             MainWindow.cboCompany.Items.Clear();
+            CompanyItemList.Clear();
 
             foreach (JObject jsonObj in JSONArray)
             {
                 ComboBoxItemJSONArray<JArray> newItem = new ComboBoxItemJSONArray<JArray>();
                 newItem.DisplayMember = jsonObj.GetValue(DisplayNameKey).ToString();
-                newItem.ValueMember = JSONArray;
+                newItem.ValueMember = new JArray(jsonObj); //this company alone, read as [0] when it is picked
                 CompanyItemList.Add(newItem);
                 MainWindow.cboCompany.Items.Add(newItem.DisplayMember);
             }

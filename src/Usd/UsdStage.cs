@@ -90,14 +90,16 @@ namespace Valvavex.Usd
             mesh.SetProperty("rel material:binding", $"</World/{modelName}/Materials/{materialName}>");
         }
 
-        //the 16 numbers come row by row with the translation in the last column; USD's row-vector matrix is their transpose
-        public void CreateInstance(string prototypePath, string matrix)
+        //the 16 numbers come row by row with the translation in the last column; USD's row-vector matrix is their transpose;
+        //the instance goes under Geometry/<layerPath> when one is given (an instance inside another prototype), else under Instances
+        public void CreateInstance(string prototypePath, string matrix, string layerPath = null)
         {
             var m = matrix.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).Select(s => double.Parse(s, culture)).ToArray();
             var rows = Enumerable.Range(0, 4).Select(row =>
                 "(" + string.Join(", ", Enumerable.Range(0, 4).Select(col => m[col * 4 + row].ToString("R", culture))) + ")");
 
-            var instance = ModelPrim.Child("Instances", "Xform").Child("Instance_" + Guid.NewGuid().ToString("N"), "Xform");
+            var parent = layerPath == null ? ModelPrim.Child("Instances", "Xform") : ModelPrim.Child("Geometry", "Xform").Child(layerPath, "Xform");
+            var instance = parent.Child("Instance_" + Guid.NewGuid().ToString("N"), "Xform");
             instance.SetMetadata("instanceable", "true");
             instance.SetMetadata("prepend references", "<" + prototypePath + ">");
             instance.SetProperty("matrix4d xformOp:transform", "( " + string.Join(", ", rows) + " )");

@@ -18,6 +18,7 @@ namespace SpacePortRhino7.Utilities
         public static bool hasBigMeshes(RhinoDoc doc)
         {
             var hasBigMeshes = false;
+            m_highPolyObjects.Clear(); //only this check's objects are reported
             if (!doc.Objects.Any())
             {
                 RhinoApp.WriteLine("No objects to process.");

@@ -44,8 +44,10 @@ object SceneJson(Scene s) => new { id = s.Id, name = s.Name, latitude = s.Latitu
 app.MapGet("/api/v1/tenants", (string email) =>
     Results.Json(accounts.Where(a => a.Email == email).Select(a => new { subdomain = a.Subdomain, name = a.Name })));
 
-app.MapPost("/api/v1/plugin_auth", (HttpContext http, string email, string password) =>
+app.MapPost("/api/v1/plugin_auth", async (HttpContext http) =>
 {
+    var form = http.Request.HasFormContentType ? await http.Request.ReadFormAsync() : null;
+    string email = form?["email"].ToString(), password = form?["password"].ToString();
     var account = accounts.FirstOrDefault(a => a.Email == email && a.Password == password && a.Subdomain == Subdomain(http));
     if (account == null) return Results.Json(new { error = "Invalid email/password combination" }, statusCode: 401);
     var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(20)).ToLowerInvariant();

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net.Http;
+using Newtonsoft.Json.Linq;
 using System.Threading;
 using Eto.Forms;
 using Xunit;
@@ -32,6 +35,22 @@ namespace SpacePortRhino7.Tests
             Assert.Equal("Logged in Successfully as demo@example.com.", rhino.UI(() => window.lblEmailError.Text));
             Assert.Contains("Harbour_Front", rhino.UI(() => RhinoFixture.SceneNames(window)));
             Assert.Contains("Old_Town", rhino.UI(() => RhinoFixture.SceneNames(window)));
+        }
+
+        [Fact]
+        public void PickingACompanyUsesThatCompanysSubdomainFromTheLatestList()
+        {
+            var window = rhino.OpenWindow(rhino.NewModel());
+            var command = Commands.ValvavexRhinoExport.Instance;
+            rhino.UI(() => command.FillCombobox(JArray.Parse("[{name:'A',subdomain:'first-a'},{name:'B',subdomain:'first-b'}]"), "name"));
+            int mark = rhino.Output.Length;
+
+            rhino.UI(() => command.FillCombobox(JArray.Parse("[{name:'C',subdomain:'second-c'},{name:'D',subdomain:'second-d'}]"), "name"));
+            rhino.UI(() => window.cboCompany.SelectedIndex = 1);
+
+            //the subdomain of each company picked, as the combo box's handler prints it
+            var chosen = rhino.Output.Substring(mark).Split('\n').Select(l => l.Trim()).Where(l => l.StartsWith("first-") || l.StartsWith("second-"));
+            Assert.Equal(new[] { "second-d" }, chosen);
         }
 
         [Fact]
@@ -144,7 +163,8 @@ namespace SpacePortRhino7.Tests
             rhino.WaitFor(() => window.layoutModel.Visible, "the new scene");
             rhino.UI(() => Assert.Equal(name, window.cboExistingScenes.SelectedValue?.ToString()));
             var api = new SFApi { ChosenSubdomain = "demo" };
-            var auth = api.PostAsync($"https://demo.{ApiEndpoints.SfUrl}{ApiEndpoints.Auth}email=demo%40example.com&password=demo-password").Result;
+            var auth = api.PostAsync($"https://demo.{ApiEndpoints.SfUrl}{ApiEndpoints.Auth}",
+                new FormUrlEncodedContent(new Dictionary<string, string> { ["email"] = "demo@example.com", ["password"] = "demo-password" })).Result;
             api.SetUserEmail("demo@example.com");
             var scene = api.GetScenes(auth).Result.Single(s => (string)s["name"] == name);
             Assert.Equal("51.5", (string)scene["latitude"]);

@@ -2,6 +2,9 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Net.Http;
+using System.Net.Http.Headers;
+using System.Reflection;
 using Newtonsoft.Json.Linq;
 using Rhino;
 using Rhino.Geometry;
@@ -42,7 +45,16 @@ namespace SpacePortRhino7.Tests
         public void OfflineExportWritesTheUsdFilesMaterialsAndMissingTextures()
         {
             string scene = NewSceneName();
-            var window = OpenAndSelect(rhino.NewModel(), scene);
+            //a material and a texture whose names have spaces, and a block holding two instances of another
+            string model = rhino.NewModel(m =>
+            {
+                m["materials"][0]["textures"][0]["file"] = "brick wall.png";
+                m["materials"][1]["name"] = "Tree Bark";
+                foreach (var part in m["blocks"].SelectMany(block => block["objects"]).Where(o => (string)o["material"] == "Bark")) part["material"] = "Tree Bark";
+                ((JArray)m["blocks"][1]["objects"]).Add(JObject.Parse("{name:'Leaf B',layer:'Trees',block:'Leaf',xform:[1,0,0,-0.5, 0,1,0,0, 0,0,1,1.5, 0,0,0,1]}"));
+            });
+            File.Copy(Path.Combine(Path.GetDirectoryName(model), "brick.png"), Path.Combine(Path.GetDirectoryName(model), "brick wall.png"));
+            var window = OpenAndSelect(model, scene);
             rhino.UI(() => window.chkOfflineMode.Checked = true);
             Assert.Equal("Export Model", rhino.UI(() => window.btnExport.Text));
 
@@ -63,9 +75,16 @@ namespace SpacePortRhino7.Tests
             string instances = File.ReadAllText(Path.Combine(folder, "SF_Export_Instances.usd"));
             Assert.Contains("prepend references = </World/sample_model/Geometry/Tree>", instances);
             Assert.Contains("instanceable = true", instances);
+            Assert.Contains("rel material:binding = </World/sample_model/Materials/Tree_Bark>", instances);
+            Assert.DoesNotContain("Tree Bark", instances);
+            //the leaf is written once and placed twice inside the branch, which the tree places in turn
+            Assert.Equal(2, instances.Split('\n').Count(l => l.Trim().StartsWith("def Mesh")));
+            Assert.Contains("prepend references = </World/sample_model/Geometry/Branch>", instances);
+            Assert.Equal(2, instances.Split('\n').Count(l => l.Contains("prepend references = </World/sample_model/Geometry/Leaf>")));
+            Assert.Contains("(-50, 0, 150, 1)", instances);
 
-            Assert.Contains("Materials/Brick.mtlx", Entries(Path.Combine(folder, "Materials.zip")));
-            Assert.Contains("Materials/Textures/brick.png", Entries(Path.Combine(folder, "Materials.zip")));
+            Assert.Contains("Brick.mtlx", Entries(Path.Combine(folder, "Materials.zip")));
+            Assert.Contains("Textures/brick wall.png", Entries(Path.Combine(folder, "Materials.zip")));
             Assert.Contains("missing_bark.png", File.ReadAllText(Path.Combine(folder, "missing_textures.txt")));
             Assert.True(new FileInfo(Path.Combine(folder, "export_log.txt")).Length > 0);
             Assert.Contains(rhino.UI(() => window.missingTexturesList.DataStore.Cast<object>().Select(o => o.ToString()).ToList()),
@@ -102,6 +121,26 @@ namespace SpacePortRhino7.Tests
         }
 
         [Fact]
+        public void AnUploadTheServiceRefusesEndsInTheErrorNotInUploadFinished()
+        {
+            var window = OpenAndSelect(rhino.NewModel(), NewSceneName());
+            //the session ends on the service, as signing out elsewhere ends it
+            var api = (SFApi)typeof(Commands.ValvavexRhinoExport).GetField("API", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Commands.ValvavexRhinoExport.Instance);
+            using (var client = new HttpClient())
+            using (var signOut = new HttpRequestMessage(HttpMethod.Delete, $"https://demo.{ApiEndpoints.SfUrl}{ApiEndpoints.Logout}"))
+            {
+                signOut.Headers.Authorization = new AuthenticationHeaderValue("Token", "token=" + api.GetChosenToken() + ", email=" + api.GetUserEmail());
+                Assert.True(client.SendAsync(signOut).Result.IsSuccessStatusCode);
+            }
+
+            rhino.UI(() => window.btnExport.PerformClick());
+
+            rhino.WaitFor(() => window.btnExport.Visible && window.lblStatus.Text != "Exporting", "the end of the export", 180);
+            Assert.Equal("Error during export: The Model has failed to upload. Please check connection.", rhino.UI(() => window.lblStatus.Text));
+            Assert.Equal(UIColors.Red, rhino.UI(() => window.lblStatus.TextColor));
+        }
+
+        [Fact]
         public void APublishedSceneRefusesTheExport()
         {
             var window = OpenAndSelect(rhino.NewModel(), "Old_Town");
@@ -128,7 +167,8 @@ namespace SpacePortRhino7.Tests
         [Fact]
         public void AnObjectWithTooManyVerticesStopsTheExportAndIsSelected()
         {
-            var window = OpenAndSelect(rhino.NewModel(), NewSceneName());
+            string scene = NewSceneName();
+            var window = OpenAndSelect(rhino.NewModel(), scene);
             var big = new Mesh();
             big.Vertices.AddRange(Enumerable.Range(0, 2000001).Select(i => new Point3f(i % 1000, i / 1000, 0)));
             var bigObject = rhino.UI(() => RhinoDoc.ActiveDoc.Objects.FindId(RhinoDoc.ActiveDoc.Objects.AddMesh(big)));
@@ -137,6 +177,15 @@ namespace SpacePortRhino7.Tests
 
             rhino.WaitFor(() => window.lblStatus.Text.StartsWith("Some objects have too many vertices"), "the refusal");
             Assert.True(bigObject.IsSelected(false) > 0);
+
+            //a second try reports the object once more, not once for each try
+            rhino.UI(() => { window.layoutScenes.Visible = true; window.layoutModel.Visible = false; });
+            rhino.SelectScene(window, scene);
+            rhino.UI(() => window.btnExport.PerformClick());
+            string log;
+            using (var reader = new StreamReader(new FileStream(Path.Combine(ExportFolder(scene, "sample_model"), "export_log.txt"), FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                log = reader.ReadToEnd(); //the log is still open for writing
+            Assert.Equal(2, log.Split('\n').Count(l => l.Contains(bigObject.Id + " has too many vertices")));
         }
 
         [Fact]
