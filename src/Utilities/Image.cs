@@ -11,7 +11,7 @@ namespace SpacePortRhino7.Utilities
         {
             var tooLargeFiles = new List<string>();
             var anyTooLarge = false;
-            var maxDimension = 16384;
+            var maxDimension = Resolutions._16K;
             foreach (var filePath in textureFiles)
             {
                 try
