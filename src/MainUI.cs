@@ -105,7 +105,6 @@ namespace SpacePortRhino7
 			string iconPath = "SpacePortRhino7.images.SP_black_256.ico";	
 			
 			Bitmap myImage = new Bitmap(Assembly.GetExecutingAssembly().GetManifestResourceStream(logoIcon));
-			Image bitmap = (Image)myImage;
 			//Main Window
 			this.Width = _mainWidth;
 			this.Height = _mainHeight + _loginHeight;
@@ -121,7 +120,7 @@ namespace SpacePortRhino7
 			layoutModel.Visible = false;
 			layoutProcess.Visible = false;
 			layoutMissingTextures.Visible = false;
-            var imgview = new ImageView { Image = bitmap };
+            var imgview = new ImageView { Image = myImage };
             Label lblMissing = new Label() { Text = "Missing Textures", TextColor = UIColors.Primary, Visible = true };
             Label lblMin = new Label() { Text = "1", TextAlignment = TextAlignment.Left };
             Label lblMid = new Label() { Text = "25", TextAlignment = TextAlignment.Center };

@@ -360,7 +360,7 @@ namespace SpacePortRhino7
                     { "PbrSubsurface", mySFMaterial.PbrSubsurface.ToString() },
                     { "PbrSubsurfaceScatteringColor", Format4FColorToString(mySFMaterial.PbrSubsurfaceScatteringColor) },
                     { "PbrSubsurfaceScatteringRadius", mySFMaterial.PbrSubsurfaceScatteringRadius.ToString() },
-                    { "BitmapOpacity", bitmapOpacity.ToString() },
+                    { "BitmapOpacity", bitmapOpacity },
                     { "PbrBasecolorTextureScale", pbrBaseColorScale.ToString() },
                     { "BitmapTextureScale", bitmapScale.ToString() },
                     { "BumpTextureScale", bumpScale.ToString() },

@@ -107,7 +107,7 @@ namespace SpacePortRhino7
                         {
                             foreach (var objId in instanceDef.GetObjectIds())
                             {
-                                var obj = ((Rhino.DocObjects.Tables.ObjectTable)doc.Objects).FindId(objId);
+                                var obj = doc.Objects.FindId(objId);
                                 if (obj != null)
                                 {
                                     var meshes = obj.GetMeshes(Rhino.Geometry.MeshType.Render);
@@ -240,7 +240,7 @@ namespace SpacePortRhino7
                         {
                             foreach (var objId in instanceDefinition.GetObjectIds())
                             {
-                                var obj = ((Rhino.DocObjects.Tables.ObjectTable)doc.Objects).FindId(objId);
+                                var obj = doc.Objects.FindId(objId);
                                 var objMeshes = obj?.GetMeshes(Rhino.Geometry.MeshType.Render);
                                 if (objMeshes != null)
                                 {
