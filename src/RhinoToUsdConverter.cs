@@ -329,7 +329,6 @@ namespace SpacePortRhino7
                         }
                         else
                         {
-                            var path = IOHandling.sanitizePath("/World/" + m_modelName + "/Geometry/" + instanceDef.Name);
                             CreateUsdInstance(usdStage, processedInstanceDefinitions[instanceDef.Index], instanceReference);
                         }
                     }

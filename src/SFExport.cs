@@ -162,7 +162,6 @@ namespace SpacePortRhino7
                 {
                     string displacementTargetFilePath = Path.Combine(txtrDir, Path.GetFileName(material.PbrDisplacementTexturePath));
                     File.Copy(material.PbrDisplacementTexturePath, displacementTargetFilePath, true);
-                    string pbrDisplacementTexturePath = "Textures/" + Path.GetFileName(material.PbrDisplacementTexturePath);
                 }
 
                 exportLogger.Debug("Creating MaterialX file for " + material.Name);

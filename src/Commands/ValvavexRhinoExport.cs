@@ -396,9 +396,7 @@ namespace SpacePortRhino7.Commands
             var doc = RhinoDoc.ActiveDoc;
 
             MainWindow.UpdateStatusLabel("Check texture resolutions, please wait...");
-            List<string> Textures = new List<string>();
-
-            Textures = GetTextures(doc); //this can be a slow operation since it's trying to fetch all the texture sizes
+            List<string> Textures = GetTextures(doc); //this can be a slow operation since it's trying to fetch all the texture sizes
 
             if (CheckTextureSize(Textures))
             {
