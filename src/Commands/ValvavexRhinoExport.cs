@@ -427,7 +427,7 @@ namespace SpacePortRhino7.Commands
                 return;
             }
 
-            exportLogger.Initialize(Path.Combine(exportSettings.SfDirectory, "export_log.txt"));
+            exportLogger.Initialize(exportSettings.export_log_path);
 
             //check if any objects are too high poly and disallow the export if so
             if (global::SpacePortRhino7.Utilities.CheckMeshes.hasBigMeshes(doc))
@@ -704,7 +704,7 @@ namespace SpacePortRhino7.Commands
 
             System.IO.Directory.CreateDirectory(exportSettings.USDLayersDirectory + "/Materials/Textures");
 
-            exportLogger.Initialize(Path.Combine(exportSettings.SfDirectory, exportSettings.export_log_name));
+            exportLogger.Initialize(exportSettings.export_log_path);
         }
 
 
