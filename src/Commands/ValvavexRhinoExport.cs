@@ -525,9 +525,9 @@ namespace SpacePortRhino7.Commands
                 // Update the scene as published
                 scenes.Find(s => s.Name == projectDetails.SceneName).IsPublished = true;
 
-                // Fetch the file name and provide feedback
-                string fileName = "https://" + API.ChosenSubdomain + ".portal.example/scenes";
-                MainWindow.UpdateUIAfterProcessingScene(fileName);
+                // Link to the company's scenes on the portal, shown as feedback
+                string portalUrl = "https://" + API.ChosenSubdomain + ".portal.example/scenes";
+                MainWindow.UpdateUIAfterProcessingScene(portalUrl);
             }
             else
             {
