@@ -817,10 +817,10 @@ namespace SpacePortRhino7.Commands
         private Tuple<double, double> GetBoundingBoxDimensionsFromLayer(string layerName)
         {
             var doc = RhinoDoc.ActiveDoc;
-            var bBoxIndex = doc.Layers.FindName(layerName);
-            if (bBoxIndex != null)
+            var bBoxLayer = doc.Layers.FindName(layerName);
+            if (bBoxLayer != null)
             {
-                var bBoxObjs = doc.Objects.FindByLayer(bBoxIndex);
+                var bBoxObjs = doc.Objects.FindByLayer(bBoxLayer);
                 if (bBoxObjs != null && bBoxObjs.Length > 0)
                 {
                     return RhinoUnits.GetDimensionsInCentimeters(bBoxObjs[0].Geometry.GetBoundingBox(false));
@@ -854,10 +854,10 @@ namespace SpacePortRhino7.Commands
         private void DeleteObjectsInLayer(string layerName)
         {
             var currentDoc = RhinoDoc.ActiveDoc;
-            var bBoxIndex = currentDoc.Layers.FindName(layerName);
-            if (bBoxIndex != null)
+            var bBoxLayer = currentDoc.Layers.FindName(layerName);
+            if (bBoxLayer != null)
             {
-                var bBoxObjs = currentDoc.Objects.FindByLayer(bBoxIndex);
+                var bBoxObjs = currentDoc.Objects.FindByLayer(bBoxLayer);
                 if (bBoxObjs != null && bBoxObjs.Length > 0)
                 {
                     foreach (var bBox in bBoxObjs)
