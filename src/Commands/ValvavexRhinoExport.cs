@@ -1001,9 +1001,9 @@ namespace SpacePortRhino7.Commands
 
 
         ///<summary>Simple convenience class to store both a display value and a value</summary>
-        public class ComboBoxItemJSONArray<JArray>
+        public class ComboBoxItemJSONArray<T>
         {
-            public JArray ValueMember;                   //JSON
+            public T ValueMember;                   //JSON
             public string DisplayMember = "";   //text displayed in combobox
             public override string ToString()
             {
